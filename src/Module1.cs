@@ -16,8 +16,8 @@ internal partial class Module1
   [FixedAddressValueType] internal static b.Progress.State LoadStateO;
   [FixedAddressValueType] internal static b.Progress.State LoadStateR;
   [FixedAddressValueType] internal static uint __exit_list_size_app_domain;
-  [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitbegin_app_domain;
-  [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitend_app_domain;
+  [FixedAddressValueType] internal static unsafe void** __onexitbegin_app_domain;
+  [FixedAddressValueType] internal static unsafe void** __onexitend_app_domain;
   [FixedAddressValueType] internal static unsafe void* ManagedHandle;
   [FixedAddressValueType] internal static int InitCount;
 
@@ -63,23 +63,15 @@ internal partial class Module1
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void _amsg_exit(int p0);
   [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity] public static extern void __security_init_cookie();
   [DllImport("", CallingConvention=CallingConvention.StdCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void Sleep(uint p0);
-  [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void LogFailureWithException(string p0, Exception p1);
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void LogFailure(string p0);
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void ShutdownNative();
-  [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void ChainExceptions(Exception p0, Exception p1);
-  [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void RegisterUnloadHandler(EventHandler p0);
-  [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void _cexit();
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern void terminate();
   [DllImport("", CallingConvention=CallingConvention.ThisCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe StandardLibrary.StringObject* AssignString(StandardLibrary.StringObject* p0, StandardLibrary.StringObject* p1);
   [DllImport("", CallingConvention=CallingConvention.ThisCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void ReleaseString(StandardLibrary.StringObject* p0);
-  [DllImport("", CallingConvention=CallingConvention.ThisCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe sbyte* GetCString(StandardLibrary.StringObject* p0);
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void* @new(uint p0);
-  [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void delete(void* p0);
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void FreeMemory(void* p0);
   [DllImport("", CallingConvention=CallingConvention.ThisCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe StandardLibrary.exception* AssignException(StandardLibrary.exception* p0, StandardLibrary.exception* p1);
   [DllImport("", CallingConvention=CallingConvention.ThisCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void DestroyException(StandardLibrary.exception* p0);
-  [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void* _encode_pointer(void* p0);
-  [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void* _decode_pointer(void* p0);
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void* _encoded_null();
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
   [DllImport("", CallingConvention=CallingConvention.ThisCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe sbyte* GetExceptionMessage(StandardLibrary.exception* p0);
@@ -143,7 +135,6 @@ internal partial class Module1
   [DllImport("", CallingConvention=CallingConvention.StdCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
   [DllImport("", CallingConvention=CallingConvention.StdCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe HBRUSH__* CreateSolidBrush(uint p0);
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe int _vswprintf(char* p0, char* p1, sbyte* p2);
-  [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
   [DllImport("", CallingConvention=CallingConvention.Cdecl, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe int wcscpy_s(char* p0, uint p1, char* p2);
   [DllImport("", CallingConvention=CallingConvention.ThisCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe StandardLibrary.StringObject* ConstructString(StandardLibrary.StringObject* p0);
   [DllImport("", CallingConvention=CallingConvention.StdCall, EntryPoint="", SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)] public static extern unsafe HFONT__* CreateFontW(int p0, int p1, int p2, int p3, int p4, uint p5, uint p6, uint p7, uint p8, uint p9, uint p10, uint p11, uint p12, char* p13);
@@ -465,7 +456,7 @@ internal partial class Module1
       // 128 bytes hold 32 four-byte entries, matching dx = 32. The pointer is kept encoded, and
       // begin equal to end means the list is empty.
       IntPtr block = Marshal.AllocHGlobal(128);
-      dy = (delegate*<void>*) _encode_pointer(block.ToPointer());
+      dy = (void**) _encode_pointer(block.ToPointer());
       dz = dy;
       dx = 32U;
       num1 = 1;
@@ -484,7 +475,7 @@ internal partial class Module1
     {
       // Same layout as the process list: 32 encoded slots, and begin equal to end means empty.
       IntPtr block = Marshal.AllocHGlobal(128);
-      __onexitbegin_app_domain = (delegate*<void>*) _encode_pointer(block.ToPointer());
+      __onexitbegin_app_domain = (void**) _encode_pointer(block.ToPointer());
       __onexitend_app_domain = __onexitbegin_app_domain;
       __exit_list_size_app_domain = 32U;
     }

@@ -1,0 +1,170 @@
+using System;
+using System.Runtime.InteropServices;
+
+internal partial class Module1
+{
+  internal static int T_Geri_Sayim;
+  internal static unsafe HWND__* WINDOW;
+  internal static bool YENIDEN_BAGLANTI_DENEMESI;
+
+  internal static uint __native_dllmain_reason = uint.MaxValue;
+  internal static uint __native_vcclrit_reason = uint.MaxValue;
+  internal static __enative_startup_state __native_startup_state;
+  internal static bool ct;
+  internal static bool cv;
+  internal static bool cz;
+  internal static int cw;
+  internal static uint dx;
+  internal static unsafe void** dy;
+  internal static unsafe void** dz;
+
+  internal static unsafe int Main(string[] args)
+  {
+    b.LanguageSupport t;
+    AllocateHandle(&t);
+    RunNativeEntry(&t);
+    FreeHandle(&t);
+    return 0;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static bool gx()
+  {
+    return true;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static bool gy()
+  {
+    return true;
+  }
+
+  internal static unsafe void ha()
+  {
+    // This module runs in the default app domain, so its callback runs here.
+    DllCookieStub(null);
+  }
+
+  internal static unsafe void ho(b.LanguageSupport* t)
+  {
+    // The initialiser table holds the metadata tokens of the module's static initialisers.
+    Action[] initialisers =
+    {
+      ResetExitHookRegistered, ResetExitHookFired, ResetIsInitialized, ResetLoadStateO,
+      ResetLoadStateJ, ResetLoadStateR, ResetLoadStateE, RunEmptyHook
+    };
+    foreach (Action initialiser in initialisers)
+      ((delegate*<void>) ResolveMethodPointer((delegate*<void*>) initialiser.Method.MetadataToken))();
+
+    // LoadStateE is the default app domain stage, LoadStateJ the native one, LoadStateO the
+    // per-process one and LoadStateR the per-app-domain one.
+    if (ShouldUnloadNative())
+    {
+      LoadStateE = b.Progress.State.Started;
+      FailInitDefaultAppDomain(t);
+      LoadStateE = b.Progress.State.Completed;
+    }
+
+    LoadStateJ = b.Progress.State.Started;
+    SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during native initialization.\n");
+    if (__native_startup_state == __enative_startup_state.__uninitialized)
+    {
+      __native_startup_state = __enative_startup_state.__initialized;
+      cz = true;
+    }
+    cv = true;
+    LoadStateJ = b.Progress.State.Completed;
+
+    LoadStateO = b.Progress.State.Started;
+    SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during process initialization.\n");
+    _initatexit_m();
+    ct = true;
+    LoadStateO = b.Progress.State.Completed;
+
+    LoadStateR = b.Progress.State.Started;
+    SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during appdomain initialization.\n");
+    _initatexit_app_domain();
+    LoadStateR = b.Progress.State.Completed;
+
+    IsInitialized = true;
+    ExitHookRegistered = 1;
+    FailRegisterUnloadEvents(t);
+  }
+
+  internal static unsafe void hr()
+  {
+    if (ct || cv)
+      RunExitCallbacks(null);
+  }
+
+  internal static object im()
+  {
+    ValueType handle = GetManagedHandleTarget();
+    return handle == null ? null : ((GCHandle) handle).Target;
+  }
+
+  internal static unsafe void il(object o)
+  {
+    ManagedHandle = GCHandle.ToIntPtr(GCHandle.Alloc(o)).ToPointer();
+  }
+
+  internal static unsafe void io()
+  {
+    GCHandle.FromIntPtr(new IntPtr(ManagedHandle)).Free();
+    ManagedHandle = null;
+  }
+
+  internal static unsafe void _exit_callback()
+  {
+    RunExitList(ref dx, ref dy, ref dz);
+  }
+
+  internal static unsafe void _app_exit_callback()
+  {
+    RunExitList(ref __exit_list_size_app_domain, ref __onexitbegin_app_domain, ref __onexitend_app_domain);
+    ReleaseInitCount();
+  }
+
+  /// <summary>
+  /// Calls the entries from the last registered to the first, then frees the list.
+  /// </summary>
+  private static unsafe void RunExitList(ref uint size, ref void** begin, ref void** end)
+  {
+    if (size == 0)
+      return;
+    void** first = (void**) _decode_pointer(begin);
+    void** entry = (void**) _decode_pointer(end);
+    while (--entry >= first)
+      ((delegate*<void>) _decode_pointer(*entry))();
+
+    Marshal.FreeHGlobal(new IntPtr(first));
+    size = 0;
+    begin = null;
+    end = null;
+  }
+
+  internal static unsafe int _atexit_m(delegate*<void> func)
+  {
+    int num = -1;
+    bool locked = TryEnterHandleLock();
+    try
+    {
+      void** first = (void**) _decode_pointer(dy);
+      void** end = (void**) _decode_pointer(dz);
+      // dx counts the four-byte units that _initatexit_m allocated; an entry takes a whole pointer.
+      if (dx != 0 && (byte*) (end + 1) <= (byte*) first + dx * sizeof(int))
+      {
+        *end = _encode_pointer(func);
+        dz = (void**) _encode_pointer(end + 1);
+        num = 0;
+      }
+    }
+    finally
+    {
+      if (locked)
+        ExitHandleLock();
+    }
+
+    return num;
+  }
+}
