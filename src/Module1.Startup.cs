@@ -1,5 +1,7 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 internal partial class Module1
 {
@@ -18,13 +20,111 @@ internal partial class Module1
   internal static unsafe void** dy;
   internal static unsafe void** dz;
 
+  [FixedAddressValueType] internal static COLOROBJECT ColorTable;
+  internal static int T_Geri_Sayim_Baslangic;
+
   internal static unsafe int Main(string[] args)
   {
     b.LanguageSupport t;
     AllocateHandle(&t);
     RunNativeEntry(&t);
     FreeHandle(&t);
-    return 0;
+
+    InitColorTable();
+    InitInstance();
+    T_Geri_Sayim_Baslangic = args.Length > 0 ? int.Parse(args[0]) : 5;
+    StartCountdown();
+
+    tagMSG msg;
+    while (GetMessageW(&msg, null, 0U, 0U) != 0)
+    {
+      TranslateMessage(&msg);
+      DispatchMessageW(&msg);
+    }
+
+    return (int) msg.wParam;
+  }
+
+  internal static unsafe void InitColorTable()
+  {
+    fixed (COLOROBJECT* table = &ColorTable)
+      FillColorTable(table);
+    _atexit_m(&DeleteColorTableBrushes);
+  }
+
+  internal static unsafe void DeleteColorTableBrushes()
+  {
+    fixed (COLOROBJECT* table = &ColorTable)
+    {
+      DeleteObject((void*) ((int*) table)[264]);
+      DeleteObject((void*) ((int*) table)[265]);
+    }
+  }
+
+  internal static unsafe void InitInstance()
+  {
+    tagWNDCLASSEXW windowClass = default;
+    windowClass.lpfnWndProc = (void*) (delegate*<HWND__*, uint, uint, int, int>) &WndProc;
+    fixed (char* name = "Program")
+    {
+      windowClass.lpszClassName = name;
+      RegisterClassExW(&windowClass);
+      WINDOW = CreateWindowExW(0U, name, name, 0U, 0, 0, 0, 0, null, null, null, null);
+    }
+
+    ShowWindow(WINDOW, 1);
+    UpdateWindow(WINDOW);
+  }
+
+  internal static unsafe void StartCountdown()
+  {
+    T_Geri_Sayim = T_Geri_Sayim_Baslangic;
+    YENIDEN_BAGLANTI_DENEMESI = true;
+    new Thread(() => Thread_GERI_SAYIM(null)) { IsBackground = true }.Start();
+  }
+
+  internal static unsafe int WndProc(HWND__* hWnd, uint message, uint wParam, int lParam)
+  {
+    switch (message)
+    {
+      case WM_COMMAND:
+        // 104 is the About menu item and 105 Exit.
+        if ((ushort) wParam == 104)
+        {
+          DialogBoxParamW(null, (char*) 103, hWnd, &About, 0);
+          return 0;
+        }
+        if ((ushort) wParam == 105)
+        {
+          DestroyWindow(hWnd);
+          return 0;
+        }
+        break;
+      case WM_PAINT:
+        tagPAINTSTRUCT paint;
+        HDC__* hdc = BeginPaint(hWnd, &paint);
+        if (YENIDEN_BAGLANTI_DENEMESI)
+        {
+          string text = T_Geri_Sayim.ToString();
+          fixed (char* chars = text)
+            TextOutW(hdc, 0, 0, chars, text.Length);
+        }
+        EndPaint(hWnd, &paint);
+        return 0;
+      // 1109 and 1141 are the countdown thread's refresh and reconnect messages.
+      case 1109:
+        InvalidateRect(hWnd, null, 1);
+        UpdateWindow(hWnd);
+        return 0;
+      case 1141:
+        StartCountdown();
+        return 0;
+      case WM_DESTROY:
+        PostQuitMessage(0);
+        return 0;
+    }
+
+    return DefWindowProcW(hWnd, message, wParam, lParam);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
