@@ -12,13 +12,13 @@ internal partial class Module1
   internal static uint __native_dllmain_reason = uint.MaxValue;
   internal static uint __native_vcclrit_reason = uint.MaxValue;
   internal static __enative_startup_state __native_startup_state;
-  internal static bool ct;
-  internal static bool cv;
-  internal static bool cz;
-  internal static int cw;
-  internal static uint dx;
-  internal static unsafe void** dy;
-  internal static unsafe void** dz;
+  internal static bool IsPerProcessInitialized;
+  internal static bool IsNativeInitialized;
+  internal static bool OwnsNativeStartup;
+  internal static int LoadCount;
+  internal static uint __exit_list_size;
+  internal static unsafe void** __onexitbegin_m;
+  internal static unsafe void** __onexitend_m;
 
   [FixedAddressValueType] internal static COLOROBJECT ColorTable;
   internal static int T_Geri_Sayim_Baslangic;
@@ -128,24 +128,24 @@ internal partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool gx()
+  internal static bool HasPerProcess()
   {
     return true;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool gy()
+  internal static bool HasNative()
   {
     return true;
   }
 
-  internal static unsafe void ha()
+  internal static unsafe void RunInDefaultAppDomain()
   {
     // This module runs in the default app domain, so its callback runs here.
     DllCookieStub(null);
   }
 
-  internal static unsafe void ho(b.LanguageSupport* t)
+  internal static unsafe void LoadModule(b.LanguageSupport* t)
   {
     // The initialiser table holds the metadata tokens of the module's static initialisers.
     Action[] initialisers =
@@ -170,15 +170,15 @@ internal partial class Module1
     if (__native_startup_state == __enative_startup_state.__uninitialized)
     {
       __native_startup_state = __enative_startup_state.__initialized;
-      cz = true;
+      OwnsNativeStartup = true;
     }
-    cv = true;
+    IsNativeInitialized = true;
     LoadStateJ = b.Progress.State.Completed;
 
     LoadStateO = b.Progress.State.Started;
     SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during process initialization.\n");
     _initatexit_m();
-    ct = true;
+    IsPerProcessInitialized = true;
     LoadStateO = b.Progress.State.Completed;
 
     LoadStateR = b.Progress.State.Started;
@@ -191,24 +191,24 @@ internal partial class Module1
     FailRegisterUnloadEvents(t);
   }
 
-  internal static unsafe void hr()
+  internal static unsafe void UninitializeProcess()
   {
-    if (ct || cv)
+    if (IsPerProcessInitialized || IsNativeInitialized)
       RunExitCallbacks(null);
   }
 
-  internal static object im()
+  internal static object GetLockObject()
   {
     ValueType handle = GetManagedHandleTarget();
     return handle == null ? null : ((GCHandle) handle).Target;
   }
 
-  internal static unsafe void il(object o)
+  internal static unsafe void AllocateManagedHandle(object o)
   {
     ManagedHandle = GCHandle.ToIntPtr(GCHandle.Alloc(o)).ToPointer();
   }
 
-  internal static unsafe void io()
+  internal static unsafe void FreeManagedHandle()
   {
     GCHandle.FromIntPtr(new IntPtr(ManagedHandle)).Free();
     ManagedHandle = null;
@@ -216,7 +216,7 @@ internal partial class Module1
 
   internal static unsafe void _exit_callback()
   {
-    RunExitList(ref dx, ref dy, ref dz);
+    RunExitList(ref __exit_list_size, ref __onexitbegin_m, ref __onexitend_m);
   }
 
   internal static unsafe void _app_exit_callback()
@@ -249,13 +249,14 @@ internal partial class Module1
     bool locked = TryEnterHandleLock();
     try
     {
-      void** first = (void**) _decode_pointer(dy);
-      void** end = (void**) _decode_pointer(dz);
-      // dx counts the four-byte units that _initatexit_m allocated; an entry takes a whole pointer.
-      if (dx != 0 && (byte*) (end + 1) <= (byte*) first + dx * sizeof(int))
+      void** first = (void**) _decode_pointer(__onexitbegin_m);
+      void** end = (void**) _decode_pointer(__onexitend_m);
+      // __exit_list_size counts the four-byte units that _initatexit_m allocated; an entry takes a
+      // whole pointer.
+      if (__exit_list_size != 0 && (byte*) (end + 1) <= (byte*) first + __exit_list_size * sizeof(int))
       {
         *end = _encode_pointer(func);
-        dz = (void**) _encode_pointer(end + 1);
+        __onexitend_m = (void**) _encode_pointer(end + 1);
         num = 0;
       }
     }

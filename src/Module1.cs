@@ -139,7 +139,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool ShouldUnloadNative()
   {
-    return gx() && !ct || gy() && !cv && __native_startup_state == __enative_startup_state.__uninitialized;
+    return HasPerProcess() && !IsPerProcessInitialized || HasNative() && !IsNativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized;
   }
 
   internal static void ResetExitHookRegistered()
@@ -182,7 +182,7 @@ internal partial class Module1
     // This message is stored in the handle first, so that it is the text reported if the next call
     // fails.
     SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-    ha();
+    RunInDefaultAppDomain();
   }
 
   [DebuggerStepThrough]
@@ -203,15 +203,15 @@ internal partial class Module1
   internal static unsafe int RunExitCallbacks(void* cookie)
   {
     _exit_callback();
-    ct = false;
-    if (cz)
+    IsPerProcessInitialized = false;
+    if (OwnsNativeStartup)
     {
       _cexit();
       __native_startup_state = __enative_startup_state.__uninitialized;
-      cz = false;
+      OwnsNativeStartup = false;
     }
 
-    cv = false;
+    IsNativeInitialized = false;
     return 0;
   }
 
@@ -223,11 +223,11 @@ internal partial class Module1
     if (ExitHookRegistered != 0 && Interlocked.Exchange(ref ExitHookFired, 1) == 0)
     {
       // The counter is decremented before the callback runs. Only the caller that takes it to zero
-      // goes on to run hr, once the callback has finished.
-      bool flag = Interlocked.Decrement(ref cw) == 0;
+      // goes on to run UninitializeProcess, once the callback has finished.
+      bool flag = Interlocked.Decrement(ref LoadCount) == 0;
       _app_exit_callback();
       if (flag)
-        hr();
+        UninitializeProcess();
     }
 
     return;
@@ -239,12 +239,12 @@ internal partial class Module1
   {
     try
     {
-      // This undoes the increment made in RunNativeEntry. hr runs only when this was the last
+      // This undoes the increment made in RunNativeEntry. UninitializeProcess runs only when this was the last
       // count.
-      bool flag = Interlocked.Decrement(ref cw) == 0;
+      bool flag = Interlocked.Decrement(ref LoadCount) == 0;
       InvokeAppExitCallback();
       if (flag)
-        hr();
+        UninitializeProcess();
     }
     catch (Exception ex)
     {
@@ -278,11 +278,11 @@ internal partial class Module1
       }
       finally
       {
-        Interlocked.Increment(ref cw);
+        Interlocked.Increment(ref LoadCount);
         flag = true;
       }
 
-      ho(t);
+      LoadModule(t);
     }
     catch (Exception ex)
     {
@@ -360,7 +360,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool HasManagedHandle()
   {
-    return !( im() == null);
+    return !( GetLockObject() == null);
   }
 
   [DebuggerStepThrough]
@@ -371,9 +371,9 @@ internal partial class Module1
     if (!HasManagedHandle())
     {
       object o = new object();
-      // ManagedHandle is cleared before il runs, so a leftover value is never reused.
+      // ManagedHandle is cleared before AllocateManagedHandle runs, so a leftover value is never reused.
       ManagedHandle = (void*) 0;
-      il(o);
+      AllocateManagedHandle(o);
       InitCount = 0;
     }
 
@@ -389,7 +389,7 @@ internal partial class Module1
     // ExitHandleLock must be paired with it.
     if (HasManagedHandle())
     {
-      Monitor.Enter(im());
+      Monitor.Enter(GetLockObject());
       flag = true;
     }
 
@@ -403,7 +403,7 @@ internal partial class Module1
     bool flag = false;
     if (HasManagedHandle())
     {
-      Monitor.Exit(im());
+      Monitor.Exit(GetLockObject());
       flag = true;
     }
 
@@ -421,11 +421,11 @@ internal partial class Module1
   [DebuggerStepThrough]
   internal static void ReleaseInitCount()
   {
-    // This pairs with EnsureManagedHandle. io runs only when the last user releases the count.
+    // This pairs with EnsureManagedHandle. FreeManagedHandle runs only when the last user releases the count.
     InitCount = InitCount - 1;
     if (InitCount != 0)
       return;
-    io();
+    FreeManagedHandle();
   }
 
   [DebuggerStepThrough]
@@ -434,12 +434,12 @@ internal partial class Module1
     int num1 = 0;
     if (EnsureAndCheckHandle())
     {
-      // 128 bytes hold 32 four-byte entries, matching dx = 32. The pointer is kept encoded, and
+      // 128 bytes hold 32 four-byte entries, matching __exit_list_size = 32. The pointer is kept encoded, and
       // begin equal to end means the list is empty.
       IntPtr block = Marshal.AllocHGlobal(128);
-      dy = (void**) _encode_pointer(block.ToPointer());
-      dz = dy;
-      dx = 32U;
+      __onexitbegin_m = (void**) _encode_pointer(block.ToPointer());
+      __onexitend_m = __onexitbegin_m;
+      __exit_list_size = 32U;
       num1 = 1;
     }
 

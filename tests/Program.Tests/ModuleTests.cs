@@ -37,7 +37,7 @@ public unsafe class ModuleTests
         new[] { Module1.LoadStateE, Module1.LoadStateJ, Module1.LoadStateO, Module1.LoadStateR });
       Assert.True(Module1.IsInitialized);
       Assert.Equal(1, Module1.ExitHookRegistered);
-      Assert.Equal(32U, Module1.dx);
+      Assert.Equal(32U, Module1.__exit_list_size);
       Assert.Equal(32U, Module1.__exit_list_size_app_domain);
     }
     finally
@@ -74,7 +74,7 @@ public unsafe class ModuleTests
     // The second count is undone as a failed load undoes it, then the module unloads.
     Module1.FinalizeAfterFailure(null, null);
     Unload();
-    Assert.False(Module1.ct);
+    Assert.False(Module1.IsPerProcessInitialized);
   }
 
   [Fact]
@@ -107,17 +107,17 @@ public unsafe class ModuleTests
   public void CountedUsersShareOneLockAndTheLastReleaseFreesIt()
   {
     Module1.EnsureManagedHandle();
-    object shared = Module1.im();
+    object shared = Module1.GetLockObject();
     Module1.EnsureManagedHandle();
-    Assert.Same(shared, Module1.im());
+    Assert.Same(shared, Module1.GetLockObject());
     for (int users = Module1.InitCount; users > 1; users--)
     {
       Module1.ReleaseInitCount();
-      Assert.Same(shared, Module1.im());
+      Assert.Same(shared, Module1.GetLockObject());
     }
 
     Module1.ReleaseInitCount();
-    Assert.Null(Module1.im());
+    Assert.Null(Module1.GetLockObject());
   }
 
   [Fact]
