@@ -150,22 +150,20 @@ internal partial class Module1
     // The initialiser table holds the metadata tokens of the module's static initialisers.
     Action[] initialisers =
     {
-      ResetExitHookRegistered, ResetExitHookFired, ResetIsInitialized, ResetLoadStateO,
-      ResetLoadStateJ, ResetLoadStateR, ResetLoadStateE, RunEmptyHook
+      ResetExitHookRegistered, ResetExitHookFired, ResetIsInitialized, ResetPerProcessLoadState,
+      ResetNativeLoadState, ResetPerAppDomainLoadState, ResetDefaultAppDomainLoadState, RunEmptyHook
     };
     foreach (Action initialiser in initialisers)
       ((delegate*<void>) ResolveMethodPointer((delegate*<void*>) initialiser.Method.MetadataToken))();
 
-    // LoadStateE is the default app domain stage, LoadStateJ the native one, LoadStateO the
-    // per-process one and LoadStateR the per-app-domain one.
-    if (ShouldUnloadNative())
+    if (DefaultAppDomainNeedsInitialization())
     {
-      LoadStateE = b.Progress.State.Started;
-      FailInitDefaultAppDomain(t);
-      LoadStateE = b.Progress.State.Completed;
+      DefaultAppDomainLoadState = b.Progress.State.Started;
+      InitializeDefaultAppDomain(t);
+      DefaultAppDomainLoadState = b.Progress.State.Completed;
     }
 
-    LoadStateJ = b.Progress.State.Started;
+    NativeLoadState = b.Progress.State.Started;
     SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during native initialization.\n");
     if (__native_startup_state == __enative_startup_state.__uninitialized)
     {
@@ -173,22 +171,22 @@ internal partial class Module1
       OwnsNativeStartup = true;
     }
     IsNativeInitialized = true;
-    LoadStateJ = b.Progress.State.Completed;
+    NativeLoadState = b.Progress.State.Completed;
 
-    LoadStateO = b.Progress.State.Started;
+    PerProcessLoadState = b.Progress.State.Started;
     SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during process initialization.\n");
     _initatexit_m();
     IsPerProcessInitialized = true;
-    LoadStateO = b.Progress.State.Completed;
+    PerProcessLoadState = b.Progress.State.Completed;
 
-    LoadStateR = b.Progress.State.Started;
+    PerAppDomainLoadState = b.Progress.State.Started;
     SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during appdomain initialization.\n");
     _initatexit_app_domain();
-    LoadStateR = b.Progress.State.Completed;
+    PerAppDomainLoadState = b.Progress.State.Completed;
 
     IsInitialized = true;
     ExitHookRegistered = 1;
-    FailRegisterUnloadEvents(t);
+    RegisterUnloadEvents(t);
   }
 
   internal static unsafe void UninitializeProcess()
@@ -199,7 +197,7 @@ internal partial class Module1
 
   internal static object GetLockObject()
   {
-    ValueType handle = GetManagedHandleTarget();
+    ValueType handle = GetManagedHandle();
     return handle == null ? null : ((GCHandle) handle).Target;
   }
 

@@ -9,12 +9,12 @@ using System.Threading;
 internal partial class Module1
 {
   [FixedAddressValueType] internal static int ExitHookFired;
-  [FixedAddressValueType] internal static b.Progress.State LoadStateE;
+  [FixedAddressValueType] internal static b.Progress.State DefaultAppDomainLoadState;
   [FixedAddressValueType] internal static bool IsInitialized;
-  [FixedAddressValueType] internal static b.Progress.State LoadStateJ;
+  [FixedAddressValueType] internal static b.Progress.State NativeLoadState;
   [FixedAddressValueType] internal static int ExitHookRegistered;
-  [FixedAddressValueType] internal static b.Progress.State LoadStateO;
-  [FixedAddressValueType] internal static b.Progress.State LoadStateR;
+  [FixedAddressValueType] internal static b.Progress.State PerProcessLoadState;
+  [FixedAddressValueType] internal static b.Progress.State PerAppDomainLoadState;
   [FixedAddressValueType] internal static uint __exit_list_size_app_domain;
   [FixedAddressValueType] internal static unsafe void** __onexitbegin_app_domain;
   [FixedAddressValueType] internal static unsafe void** __onexitend_app_domain;
@@ -137,7 +137,7 @@ internal partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool ShouldUnloadNative()
+  internal static bool DefaultAppDomainNeedsInitialization()
   {
     return HasPerProcess() && !IsPerProcessInitialized || HasNative() && !IsNativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized;
   }
@@ -157,27 +157,27 @@ internal partial class Module1
     IsInitialized = false;
   }
 
-  internal static void ResetLoadStateO()
+  internal static void ResetPerProcessLoadState()
   {
-    LoadStateO = b.Progress.State.Idle;
+    PerProcessLoadState = b.Progress.State.Idle;
   }
 
-  internal static void ResetLoadStateJ()
+  internal static void ResetNativeLoadState()
   {
-    LoadStateJ = b.Progress.State.Idle;
+    NativeLoadState = b.Progress.State.Idle;
   }
 
-  internal static void ResetLoadStateR()
+  internal static void ResetPerAppDomainLoadState()
   {
-    LoadStateR = b.Progress.State.Idle;
+    PerAppDomainLoadState = b.Progress.State.Idle;
   }
 
-  internal static void ResetLoadStateE()
+  internal static void ResetDefaultAppDomainLoadState()
   {
-    LoadStateE = b.Progress.State.Idle;
+    DefaultAppDomainLoadState = b.Progress.State.Idle;
   }
 
-  internal static unsafe void FailInitDefaultAppDomain(b.LanguageSupport* t)
+  internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* t)
   {
     // This message is stored in the handle first, so that it is the text reported if the next call
     // fails.
@@ -186,7 +186,7 @@ internal partial class Module1
   }
 
   [DebuggerStepThrough]
-  internal static unsafe void FailRegisterUnloadEvents(b.LanguageSupport* t)
+  internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* t)
   {
     // This message is set before the unload handler is registered, so a failure during
     // registration is reported with it.
@@ -348,7 +348,7 @@ internal partial class Module1
   }
 
   [DebuggerStepThrough]
-  internal static unsafe ValueType GetManagedHandleTarget()
+  internal static unsafe ValueType GetManagedHandle()
   {
     // A null ManagedHandle yields null, which HasManagedHandle-style checks treat as absent.
     if (ManagedHandle != null)
@@ -567,7 +567,7 @@ internal partial class Module1
     delete(*(void**)t);
   }
 
-  internal static unsafe void FreeHeapBlockAlt(StandardLibrary.WideBuffer* t)
+  internal static unsafe void FreeWideHeapBlock(StandardLibrary.WideBuffer* t)
   {
     delete(*(void**)t);
   }
@@ -575,7 +575,7 @@ internal partial class Module1
   /// <summary>
   /// Only the block is freed. The count is not used.
   /// </summary>
-  internal static unsafe void FreeArrayElement(StandardLibrary.PointerLessComparer* t, PARMAKIZI* _Ptr, uint count)
+  internal static unsafe void FreeParmakiziArray(StandardLibrary.PointerLessComparer* t, PARMAKIZI* _Ptr, uint count)
   {
     delete((void*) _Ptr);
   }

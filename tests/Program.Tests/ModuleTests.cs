@@ -34,7 +34,8 @@ public unsafe class ModuleTests
     {
       var completed = b.Progress.State.Completed;
       Assert.Equal(new[] { completed, completed, completed, completed },
-        new[] { Module1.LoadStateE, Module1.LoadStateJ, Module1.LoadStateO, Module1.LoadStateR });
+        new[] { Module1.DefaultAppDomainLoadState, Module1.NativeLoadState, Module1.PerProcessLoadState,
+          Module1.PerAppDomainLoadState });
       Assert.True(Module1.IsInitialized);
       Assert.Equal(1, Module1.ExitHookRegistered);
       Assert.Equal(32U, Module1.__exit_list_size);
@@ -69,8 +70,8 @@ public unsafe class ModuleTests
   {
     Load();
     Load();
-    Assert.Equal(b.Progress.State.Idle, Module1.LoadStateE);
-    Assert.Equal(b.Progress.State.Completed, Module1.LoadStateR);
+    Assert.Equal(b.Progress.State.Idle, Module1.DefaultAppDomainLoadState);
+    Assert.Equal(b.Progress.State.Completed, Module1.PerAppDomainLoadState);
     // The second count is undone as a failed load undoes it, then the module unloads.
     Module1.FinalizeAfterFailure(null, null);
     Unload();
