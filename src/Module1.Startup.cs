@@ -25,10 +25,10 @@ internal partial class Module1
 
   internal static unsafe int Main(string[] args)
   {
-    b.LanguageSupport t;
-    AllocateHandle(&t);
-    RunNativeEntry(&t);
-    FreeHandle(&t);
+    b.LanguageSupport support;
+    AllocateHandle(&support);
+    RunNativeEntry(&support);
+    FreeHandle(&support);
 
     InitColorTable();
     InitInstance();
@@ -145,7 +145,7 @@ internal partial class Module1
     DllCookieStub(null);
   }
 
-  internal static unsafe void LoadModule(b.LanguageSupport* t)
+  internal static unsafe void LoadModule(b.LanguageSupport* support)
   {
     // The initialiser table holds the metadata tokens of the module's static initialisers.
     Action[] initialisers =
@@ -159,12 +159,12 @@ internal partial class Module1
     if (DefaultAppDomainNeedsInitialization())
     {
       DefaultAppDomainLoadState = b.Progress.State.Started;
-      InitializeDefaultAppDomain(t);
+      InitializeDefaultAppDomain(support);
       DefaultAppDomainLoadState = b.Progress.State.Completed;
     }
 
     NativeLoadState = b.Progress.State.Started;
-    SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during native initialization.\n");
+    SetHandleMessage((NativeHandleSlot*) support, "The C++ module failed to load during native initialization.\n");
     if (__native_startup_state == __enative_startup_state.__uninitialized)
     {
       __native_startup_state = __enative_startup_state.__initialized;
@@ -174,19 +174,19 @@ internal partial class Module1
     NativeLoadState = b.Progress.State.Completed;
 
     PerProcessLoadState = b.Progress.State.Started;
-    SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during process initialization.\n");
+    SetHandleMessage((NativeHandleSlot*) support, "The C++ module failed to load during process initialization.\n");
     _initatexit_m();
     IsPerProcessInitialized = true;
     PerProcessLoadState = b.Progress.State.Completed;
 
     PerAppDomainLoadState = b.Progress.State.Started;
-    SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during appdomain initialization.\n");
+    SetHandleMessage((NativeHandleSlot*) support, "The C++ module failed to load during appdomain initialization.\n");
     _initatexit_app_domain();
     PerAppDomainLoadState = b.Progress.State.Completed;
 
     IsInitialized = true;
     ExitHookRegistered = 1;
-    RegisterUnloadEvents(t);
+    RegisterUnloadEvents(support);
   }
 
   internal static unsafe void UninitializeProcess()

@@ -177,20 +177,20 @@ internal partial class Module1
     DefaultAppDomainLoadState = b.Progress.State.Idle;
   }
 
-  internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* t)
+  internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* support)
   {
     // This message is stored in the handle first, so that it is the text reported if the next call
     // fails.
-    SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+    SetHandleMessage((NativeHandleSlot*) support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
     RunInDefaultAppDomain();
   }
 
   [DebuggerStepThrough]
-  internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* t)
+  internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* support)
   {
     // This message is set before the unload handler is registered, so a failure during
     // registration is reported with it.
-    SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load during registration for the unload events.\n");
+    SetHandleMessage((NativeHandleSlot*) support, "The C++ module failed to load during registration for the unload events.\n");
     EventHandler eventHandler = OnAppDomainUnload;
     RegisterUnloadHandler(eventHandler);
   }
@@ -224,9 +224,9 @@ internal partial class Module1
     {
       // The counter is decremented before the callback runs. Only the caller that takes it to zero
       // goes on to run UninitializeProcess, once the callback has finished.
-      bool flag = Interlocked.Decrement(ref LoadCount) == 0;
+      bool lastLoad = Interlocked.Decrement(ref LoadCount) == 0;
       _app_exit_callback();
-      if (flag)
+      if (lastLoad)
         UninitializeProcess();
     }
 
@@ -235,15 +235,15 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-  internal static unsafe void FinalizeAfterFailure(b.LanguageSupport* t, Exception innerException)
+  internal static unsafe void FinalizeAfterFailure(b.LanguageSupport* support, Exception innerException)
   {
     try
     {
       // This undoes the increment made in RunNativeEntry. UninitializeProcess runs only when this was the last
       // count.
-      bool flag = Interlocked.Decrement(ref LoadCount) == 0;
+      bool lastLoad = Interlocked.Decrement(ref LoadCount) == 0;
       InvokeAppExitCallback();
-      if (flag)
+      if (lastLoad)
         UninitializeProcess();
     }
     catch (Exception ex)
@@ -258,17 +258,17 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-  internal static unsafe void RunNativeEntry(b.LanguageSupport* t)
+  internal static unsafe void RunNativeEntry(b.LanguageSupport* support)
   {
     // The flag records whether the counter was incremented, so the catch blocks undo it only in
     // that case.
-    bool flag = false;
+    bool counted = false;
     RuntimeHelpers.PrepareConstrainedRegions();
     try
     {
       // The stage message is set before each step, so a failure log names the stage that was
       // running.
-      SetHandleMessage((NativeHandleSlot*) t, "The C++ module failed to load.\n");
+      SetHandleMessage((NativeHandleSlot*) support, "The C++ module failed to load.\n");
       // The increment and the flag assignment sit in the finally block of an empty try inside a
       // constrained region. A thread abort therefore cannot land between them and leave the count
       // and the flag out of step.
@@ -279,72 +279,72 @@ internal partial class Module1
       finally
       {
         Interlocked.Increment(ref LoadCount);
-        flag = true;
+        counted = true;
       }
 
-      LoadModule(t);
+      LoadModule(support);
     }
     catch (Exception ex)
     {
-      if (flag)
-        FinalizeAfterFailure(t, ex);
+      if (counted)
+        FinalizeAfterFailure(support, ex);
       // The message is read after the cleanup, so it reflects whichever stage text was set last.
-      LogFailureWithException(GetHandleMessage((NativeHandleSlot*) t), ex);
+      LogFailureWithException(GetHandleMessage((NativeHandleSlot*) support), ex);
     }
     catch
     {
-      if (flag)
-        FinalizeAfterFailure(t, (Exception) null);
-      LogFailureWithException(GetHandleMessage((NativeHandleSlot*) t), (Exception) null);
+      if (counted)
+        FinalizeAfterFailure(support, (Exception) null);
+      LogFailureWithException(GetHandleMessage((NativeHandleSlot*) support), (Exception) null);
     }
   }
 
-  internal static unsafe b.LanguageSupport* AllocateHandle(b.LanguageSupport* t)
+  internal static unsafe b.LanguageSupport* AllocateHandle(b.LanguageSupport* support)
   {
-    AllocGCHandleInto((NativeHandleSlot*) t);
-    return t;
+    AllocGCHandleInto((NativeHandleSlot*) support);
+    return support;
   }
 
-  internal static unsafe void FreeHandle(b.LanguageSupport* t)
+  internal static unsafe void FreeHandle(b.LanguageSupport* support)
   {
-    FreeGCHandleAt((NativeHandleSlot*) t);
-  }
-
-  [DebuggerStepThrough]
-  internal static unsafe NativeHandleSlot* AllocGCHandleInto(NativeHandleSlot* t)
-  {
-    *(int*) t = (int) GCHandle.ToIntPtr(GCHandle.Alloc((object) null));
-    return t;
+    FreeGCHandleAt((NativeHandleSlot*) support);
   }
 
   [DebuggerStepThrough]
-  internal static unsafe void FreeGCHandleAt(NativeHandleSlot* t)
+  internal static unsafe NativeHandleSlot* AllocGCHandleInto(NativeHandleSlot* slot)
+  {
+    *(int*) slot = (int) GCHandle.ToIntPtr(GCHandle.Alloc((object) null));
+    return slot;
+  }
+
+  [DebuggerStepThrough]
+  internal static unsafe void FreeGCHandleAt(NativeHandleSlot* slot)
   {
     // The slot is zeroed after Free. Set/GetHandleMessage must not run on it again until
     // AllocGCHandleInto is called.
-    GCHandle.FromIntPtr(new IntPtr(*(int*) t)).Free();
-    *(int*) t = 0;
+    GCHandle.FromIntPtr(new IntPtr(*(int*) slot)).Free();
+    *(int*) slot = 0;
   }
 
   [DebuggerStepThrough]
-  internal static unsafe NativeHandleSlot* SetHandleMessage(NativeHandleSlot* t, string u)
+  internal static unsafe NativeHandleSlot* SetHandleMessage(NativeHandleSlot* slot, string message)
   {
-    GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*) t));
+    GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*) slot));
     // Each call replaces the previous message. The handle keeps the string reachable for the
     // collector.
-    handle.Target = (object) u;
-    return t;
+    handle.Target = (object) message;
+    return slot;
   }
 
-  internal static unsafe string GetHandleMessage(NativeHandleSlot* t)
+  internal static unsafe string GetHandleMessage(NativeHandleSlot* slot)
   {
-    return (string) GCHandle.FromIntPtr(new IntPtr(*(int*) t)).Target;
+    return (string) GCHandle.FromIntPtr(new IntPtr(*(int*) slot)).Target;
   }
 
-  internal static unsafe sbyte* GetLogicErrorMessage(StandardLibrary.logic_error* t)
+  internal static unsafe sbyte* GetLogicErrorMessage(StandardLibrary.logic_error* error)
   {
     // The message string object sits 12 bytes into the logic_error object.
-    return GetCString((StandardLibrary.StringObject*) ((byte*) t + 12));
+    return GetCString((StandardLibrary.StringObject*) ((byte*) error + 12));
   }
 
   [DebuggerStepThrough]
@@ -384,30 +384,30 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool TryEnterHandleLock()
   {
-    bool flag = false;
+    bool entered = false;
     // The lock is taken only if the handle exists. The return value tells the caller whether
     // ExitHandleLock must be paired with it.
     if (HasManagedHandle())
     {
       Monitor.Enter(GetLockObject());
-      flag = true;
+      entered = true;
     }
 
-    return flag;
+    return entered;
   }
 
   [DebuggerStepThrough]
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool ExitHandleLock()
   {
-    bool flag = false;
+    bool exited = false;
     if (HasManagedHandle())
     {
       Monitor.Exit(GetLockObject());
-      flag = true;
+      exited = true;
     }
 
-    return flag;
+    return exited;
   }
 
   [DebuggerStepThrough]
@@ -431,7 +431,7 @@ internal partial class Module1
   [DebuggerStepThrough]
   internal static unsafe int _initatexit_m()
   {
-    int num1 = 0;
+    int result = 0;
     if (EnsureAndCheckHandle())
     {
       // 128 bytes hold 32 four-byte entries, matching __exit_list_size = 32. The pointer is kept encoded, and
@@ -440,18 +440,18 @@ internal partial class Module1
       __onexitbegin_m = (void**) _encode_pointer(block.ToPointer());
       __onexitend_m = __onexitbegin_m;
       __exit_list_size = 32U;
-      num1 = 1;
+      result = 1;
     }
 
     // This returns 0 when no handle could be set up, so callers can treat 0 as failure.
-    return num1;
+    return result;
   }
 
   [DebuggerStepThrough]
   internal static unsafe int _initatexit_app_domain()
   {
     // Unlike _initatexit_m, this always returns 1, even when the list was not allocated.
-    int num1 = 1;
+    int result = 1;
     if (EnsureAndCheckHandle())
     {
       // Same layout as the process list: 32 encoded slots, and begin equal to end means empty.
@@ -461,7 +461,7 @@ internal partial class Module1
       __exit_list_size_app_domain = 32U;
     }
 
-    return num1;
+    return result;
   }
 
   [DebuggerStepThrough]
@@ -479,9 +479,9 @@ internal partial class Module1
     return (delegate*<void*>) functionPointer.ToPointer();
   }
 
-  internal static unsafe void FillColorTable(COLOROBJECT* t)
+  internal static unsafe void FillColorTable(COLOROBJECT* table)
   {
-    int* slots = (int*) t;
+    int* slots = (int*) table;
     // The loop copies every entry of ColorTableValues in order, so the object must have room for
     // at least 266 ints.
     for (int i = 0; i < ColorTableValues.Length; i++)
@@ -505,17 +505,17 @@ internal partial class Module1
   /// </summary>
   internal static unsafe uint Thread_GERI_SAYIM(void* lpParam)
   {
-    int num1 = T_Geri_Sayim;
+    int count = T_Geri_Sayim;
     do
     {
-      T_Geri_Sayim = num1;
+      T_Geri_Sayim = count;
       // SendMessageW is synchronous, so this thread waits until the window procedure has handled
       // the refresh before it sleeps.
       SendMessageW(WINDOW, 1109U, 0U, 0);
       Sleep(999U);
-      num1 = num1 - 1;
+      count = count - 1;
     }
-    while (num1 >= 0);
+    while (count >= 0);
 
     // The flag is cleared before the last refresh so that the repaint already sees the countdown
     // as finished. Message 1141 is sent only after one more pause.
@@ -533,12 +533,12 @@ internal partial class Module1
   /// </summary>
   internal static unsafe int About(HWND__* hDlg, uint message, uint wParam, int lParam)
   {
-    int num;
+    int result;
     switch (message)
     {
       // 272 is WM_INITDIALOG. Returning 1 lets the system give focus to the default control.
       case 272:
-        num = 1;
+        result = 1;
         break;
       // 273 is WM_COMMAND. The control id is the low word of wParam.
       case 273:
@@ -548,39 +548,39 @@ internal partial class Module1
         if (command == 1 || command == 2)
         {
           EndDialog(hDlg, command);
-          num = 1;
+          result = 1;
           break;
         }
-        num = 0;
+        result = 0;
         break;
       default:
-        num = 0;
+        result = 0;
         break;
     }
     
-    return num;
+    return result;
   }
 
-  internal static unsafe void FreeHeapBlock(StandardLibrary.ByteBuffer* t)
+  internal static unsafe void FreeHeapBlock(StandardLibrary.ByteBuffer* buffer)
   {
     // The buffer's data pointer is stored in its first field, and only that block is freed.
-    delete(*(void**)t);
+    delete(*(void**)buffer);
   }
 
-  internal static unsafe void FreeWideHeapBlock(StandardLibrary.WideBuffer* t)
+  internal static unsafe void FreeWideHeapBlock(StandardLibrary.WideBuffer* buffer)
   {
-    delete(*(void**)t);
+    delete(*(void**)buffer);
   }
 
   /// <summary>
   /// Only the block is freed. The count is not used.
   /// </summary>
-  internal static unsafe void FreeParmakiziArray(StandardLibrary.PointerLessComparer* t, PARMAKIZI* _Ptr, uint count)
+  internal static unsafe void FreeParmakiziArray(StandardLibrary.PointerLessComparer* comparer, PARMAKIZI* _Ptr, uint count)
   {
     delete((void*) _Ptr);
   }
 
-  internal static unsafe void FreeUserClassArray(StandardLibrary.PointerOrderComparer* t, USERCLASS* _Ptr, uint count)
+  internal static unsafe void FreeUserClassArray(StandardLibrary.PointerOrderComparer* comparer, USERCLASS* _Ptr, uint count)
   {
     delete((void*) _Ptr);
   }
@@ -598,7 +598,7 @@ internal partial class Module1
     return strcpy_s((sbyte*) _Dest, 255U, _Source);
   }
 
-  internal static unsafe void delete(void* t, void* u)
+  internal static unsafe void delete(void* pointer, void* place)
   {
   }
 }

@@ -18,10 +18,10 @@ public unsafe class ModuleTests
   // The module loads as Main loads it.
   internal static void Load()
   {
-    b.LanguageSupport t;
-    Module1.AllocateHandle(&t);
-    Module1.RunNativeEntry(&t);
-    Module1.FreeHandle(&t);
+    b.LanguageSupport support;
+    Module1.AllocateHandle(&support);
+    Module1.RunNativeEntry(&support);
+    Module1.FreeHandle(&support);
   }
 
   internal static void Unload() => Module1.OnAppDomainUnload(null, EventArgs.Empty);
