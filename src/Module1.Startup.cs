@@ -64,7 +64,7 @@ internal partial class Module1
   internal static unsafe void InitInstance()
   {
     tagWNDCLASSEXW windowClass = default;
-    windowClass.lpfnWndProc = (void*) (delegate*<HWND__*, uint, uint, int, int>) &WndProc;
+    windowClass.lpfnWndProc = (delegate*<HWND__*, uint, uint, int, int>) &WndProc;
     fixed (char* name = "Program")
     {
       windowClass.lpszClassName = name;

@@ -191,8 +191,7 @@ internal partial class Module1
     // This message is set before the unload handler is registered, so a failure during
     // registration is reported with it.
     SetHandleMessage((NativeHandleSlot*) support, "The C++ module failed to load during registration for the unload events.\n");
-    EventHandler eventHandler = OnAppDomainUnload;
-    RegisterUnloadHandler(eventHandler);
+    RegisterUnloadHandler(OnAppDomainUnload);
   }
 
   internal static void InvokeAppExitCallback()
@@ -229,8 +228,6 @@ internal partial class Module1
       if (lastLoad)
         UninitializeProcess();
     }
-
-    return;
   }
 
   [DebuggerStepThrough]
@@ -252,7 +249,7 @@ internal partial class Module1
     }
     catch
     {
-      ChainExceptions(innerException, (Exception) null);
+      ChainExceptions(innerException, null);
     }
   }
 
@@ -294,8 +291,8 @@ internal partial class Module1
     catch
     {
       if (counted)
-        FinalizeAfterFailure(support, (Exception) null);
-      LogFailureWithException(GetHandleMessage((NativeHandleSlot*) support), (Exception) null);
+        FinalizeAfterFailure(support, null);
+      LogFailureWithException(GetHandleMessage((NativeHandleSlot*) support), null);
     }
   }
 
@@ -313,7 +310,7 @@ internal partial class Module1
   [DebuggerStepThrough]
   internal static unsafe NativeHandleSlot* AllocGCHandleInto(NativeHandleSlot* slot)
   {
-    *(int*) slot = (int) GCHandle.ToIntPtr(GCHandle.Alloc((object) null));
+    *(int*) slot = (int) GCHandle.ToIntPtr(GCHandle.Alloc(null));
     return slot;
   }
 
@@ -332,7 +329,7 @@ internal partial class Module1
     GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*) slot));
     // Each call replaces the previous message. The handle keeps the string reachable for the
     // collector.
-    handle.Target = (object) message;
+    handle.Target = message;
     return slot;
   }
 
@@ -352,15 +349,15 @@ internal partial class Module1
   {
     // A null ManagedHandle yields null, which HasManagedHandle-style checks treat as absent.
     if (ManagedHandle != null)
-      return (ValueType) GCHandle.FromIntPtr(new IntPtr(ManagedHandle));
-    return (ValueType) null;
+      return GCHandle.FromIntPtr(new IntPtr(ManagedHandle));
+    return null;
   }
 
   [DebuggerStepThrough]
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool HasManagedHandle()
   {
-    return !( GetLockObject() == null);
+    return GetLockObject() != null;
   }
 
   [DebuggerStepThrough]
@@ -451,7 +448,6 @@ internal partial class Module1
   internal static unsafe int _initatexit_app_domain()
   {
     // Unlike _initatexit_m, this always returns 1, even when the list was not allocated.
-    int result = 1;
     if (EnsureAndCheckHandle())
     {
       // Same layout as the process list: 32 encoded slots, and begin equal to end means empty.
@@ -461,7 +457,7 @@ internal partial class Module1
       __exit_list_size_app_domain = 32U;
     }
 
-    return result;
+    return 1;
   }
 
   [DebuggerStepThrough]
@@ -486,7 +482,7 @@ internal partial class Module1
     // at least 266 ints.
     for (int i = 0; i < ColorTableValues.Length; i++)
       slots[i] = ColorTableValues[i];
-    // Slots 264 and 265 lie past the 256 copied colours, so slots 256 to 263 are left untouched.
+    // Slots 264 and 265 lie past the 264 copied colours.
     // The two brushes are GDI objects made from entries 12 and 60, and they live in the table
     // until something passes them to DeleteObject.
     slots[264] = (int) CreateSolidBrush((uint) slots[12]);
@@ -536,12 +532,12 @@ internal partial class Module1
     int result;
     switch (message)
     {
-      // 272 is WM_INITDIALOG. Returning 1 lets the system give focus to the default control.
-      case 272:
+      // Returning 1 lets the system give focus to the default control.
+      case WM_INITDIALOG:
         result = 1;
         break;
-      // 273 is WM_COMMAND. The control id is the low word of wParam.
-      case 273:
+      // The control id is the low word of wParam.
+      case WM_COMMAND:
         ushort command = (ushort) wParam;
         // 1 and 2 are IDOK and IDCANCEL. The id is also passed as the dialog result, so the caller
         // can tell which one closed it.
@@ -577,12 +573,12 @@ internal partial class Module1
   /// </summary>
   internal static unsafe void FreeParmakiziArray(StandardLibrary.PointerLessComparer* comparer, PARMAKIZI* _Ptr, uint count)
   {
-    delete((void*) _Ptr);
+    delete(_Ptr);
   }
 
   internal static unsafe void FreeUserClassArray(StandardLibrary.PointerOrderComparer* comparer, USERCLASS* _Ptr, uint count)
   {
-    delete((void*) _Ptr);
+    delete(_Ptr);
   }
 
   internal static unsafe int CopyShortString(a.ShortCharBuffer* _Dest, sbyte* _Source)
