@@ -17,51 +17,51 @@ internal partial class Module1
 
   private static readonly long PointerKey = new Random().Next() | 1;
 
-  public static unsafe int strcpy_s(sbyte* p0, uint p1, sbyte* p2)
+  public static unsafe int strcpy_s(sbyte* destination, uint size, sbyte* source)
   {
     uint length = 0;
-    while (p2[length] != 0)
+    while (source[length] != 0)
       length++;
-    if (length >= p1)
+    if (length >= size)
     {
-      p0[0] = 0;
+      destination[0] = 0;
       return ERANGE;
     }
 
     for (uint i = 0; i <= length; i++)
-      p0[i] = p2[i];
+      destination[i] = source[i];
     return 0;
   }
 
-  public static unsafe void delete(void* p0)
+  public static unsafe void delete(void* pointer)
   {
-    Marshal.FreeHGlobal(new IntPtr(p0));
+    Marshal.FreeHGlobal(new IntPtr(pointer));
   }
 
-  public static unsafe void* _encode_pointer(void* p0)
+  public static unsafe void* _encode_pointer(void* pointer)
   {
-    return (void*) ((long) p0 ^ PointerKey);
+    return (void*) ((long) pointer ^ PointerKey);
   }
 
-  public static unsafe void* _decode_pointer(void* p0)
+  public static unsafe void* _decode_pointer(void* pointer)
   {
-    return (void*) ((long) p0 ^ PointerKey);
+    return (void*) ((long) pointer ^ PointerKey);
   }
 
-  public static void RegisterUnloadHandler(EventHandler p0)
+  public static void RegisterUnloadHandler(EventHandler handler)
   {
-    AppDomain.CurrentDomain.DomainUnload += p0;
-    AppDomain.CurrentDomain.ProcessExit += p0;
+    AppDomain.CurrentDomain.DomainUnload += handler;
+    AppDomain.CurrentDomain.ProcessExit += handler;
   }
 
-  public static void LogFailureWithException(string p0, Exception p1)
+  public static void LogFailureWithException(string message, Exception innerException)
   {
-    throw new Exception(p0, p1);
+    throw new Exception(message, innerException);
   }
 
-  public static void ChainExceptions(Exception p0, Exception p1)
+  public static void ChainExceptions(Exception loadFailure, Exception cleanupFailure)
   {
-    throw new AggregateException(Array.FindAll(new[] { p0, p1 }, e => e != null));
+    throw new AggregateException(Array.FindAll(new[] { loadFailure, cleanupFailure }, e => e != null));
   }
 
   public static void _cexit()

@@ -43,8 +43,8 @@ namespace StandardLibrary
 
 internal partial class Module1
 {
-  public static unsafe sbyte* GetCString(StandardLibrary.StringObject* p0)
+  public static unsafe sbyte* GetCString(StandardLibrary.StringObject* str)
   {
-    return p0->Text;
+    return str->Text;
   }
 }

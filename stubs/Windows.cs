@@ -104,27 +104,27 @@ internal partial class Module1
       return Windows.TryGetValue((int) hWnd, out Window window) ? window : null;
   }
 
-  public static void Sleep(uint p0)
+  public static void Sleep(uint dwMilliseconds)
   {
-    Thread.Sleep((int) p0);
+    Thread.Sleep((int) dwMilliseconds);
   }
 
-  public static unsafe ushort RegisterClassExW(tagWNDCLASSEXW* p0)
+  public static unsafe ushort RegisterClassExW(tagWNDCLASSEXW* lpwcx)
   {
     lock (Windows)
     {
-      WindowClasses[new string(p0->lpszClassName)] = new IntPtr(p0->lpfnWndProc);
+      WindowClasses[new string(lpwcx->lpszClassName)] = new IntPtr(lpwcx->lpfnWndProc);
       return (ushort) WindowClasses.Count;
     }
   }
 
-  public static unsafe HWND__* CreateWindowExW(uint p0, char* p1, char* p2, uint p3, int p4, int p5, int p6, int p7, HWND__* p8, HMENU__* p9, HINSTANCE__* p10, void* p11)
+  public static unsafe HWND__* CreateWindowExW(uint dwExStyle, char* lpClassName, char* lpWindowName, uint dwStyle, int X, int Y, int nWidth, int nHeight, HWND__* hWndParent, HMENU__* hMenu, HINSTANCE__* hInstance, void* lpParam)
   {
-    Window window = new Window { Title = new string(p2) };
+    Window window = new Window { Title = new string(lpWindowName) };
     int handle = Interlocked.Increment(ref LastHandle);
     lock (Windows)
     {
-      if (!WindowClasses.TryGetValue(new string(p1), out window.Procedure))
+      if (!WindowClasses.TryGetValue(new string(lpClassName), out window.Procedure))
         return null;
       Windows[handle] = window;
     }
@@ -133,82 +133,82 @@ internal partial class Module1
     return (HWND__*) handle;
   }
 
-  public static unsafe int ShowWindow(HWND__* p0, int p1)
+  public static unsafe int ShowWindow(HWND__* hWnd, int nCmdShow)
   {
-    InvalidateRect(p0, null, 1);
+    InvalidateRect(hWnd, null, 1);
     return 0;
   }
 
-  public static unsafe int InvalidateRect(HWND__* p0, tagRECT* p1, int p2)
+  public static unsafe int InvalidateRect(HWND__* hWnd, tagRECT* lpRect, int bErase)
   {
-    Window window = FindWindow(p0);
+    Window window = FindWindow(hWnd);
     if (window == null)
       return 0;
     window.NeedsPaint = true;
     return 1;
   }
 
-  public static unsafe int UpdateWindow(HWND__* p0)
+  public static unsafe int UpdateWindow(HWND__* hWnd)
   {
-    Window window = FindWindow(p0);
+    Window window = FindWindow(hWnd);
     if (window == null)
       return 0;
     if (window.NeedsPaint)
-      SendMessageW(p0, WM_PAINT, 0U, 0);
+      SendMessageW(hWnd, WM_PAINT, 0U, 0);
     return 1;
   }
 
-  public static unsafe HDC__* BeginPaint(HWND__* p0, tagPAINTSTRUCT* p1)
+  public static unsafe HDC__* BeginPaint(HWND__* hWnd, tagPAINTSTRUCT* lpPaint)
   {
-    FindWindow(p0).NeedsPaint = false;
-    return (HDC__*) p0;
+    FindWindow(hWnd).NeedsPaint = false;
+    return (HDC__*) hWnd;
   }
 
-  public static unsafe int TextOutW(HDC__* p0, int p1, int p2, char* p3, int p4)
+  public static unsafe int TextOutW(HDC__* hdc, int x, int y, char* lpString, int c)
   {
-    Console.WriteLine(new string(p3, 0, p4));
+    Console.WriteLine(new string(lpString, 0, c));
     return 1;
   }
 
-  public static unsafe int EndPaint(HWND__* p0, tagPAINTSTRUCT* p1)
+  public static unsafe int EndPaint(HWND__* hWnd, tagPAINTSTRUCT* lpPaint)
   {
     return 1;
   }
 
-  public static unsafe int SendMessageW(HWND__* p0, uint p1, uint p2, int p3)
+  public static unsafe int SendMessageW(HWND__* hWnd, uint Msg, uint wParam, int lParam)
   {
-    Window window = FindWindow(p0);
+    Window window = FindWindow(hWnd);
     if (window == null)
       return 0;
-    return ((delegate*<HWND__*, uint, uint, int, int>) window.Procedure)(p0, p1, p2, p3);
+    return ((delegate*<HWND__*, uint, uint, int, int>) window.Procedure)(hWnd, Msg, wParam, lParam);
   }
 
-  public static unsafe int DefWindowProcW(HWND__* p0, uint p1, uint p2, int p3)
+  public static unsafe int DefWindowProcW(HWND__* hWnd, uint Msg, uint wParam, int lParam)
   {
-    if (p1 == WM_CLOSE)
-      DestroyWindow(p0);
+    if (Msg == WM_CLOSE)
+      DestroyWindow(hWnd);
     return 0;
   }
 
-  public static unsafe int DestroyWindow(HWND__* p0)
+  public static unsafe int DestroyWindow(HWND__* hWnd)
   {
-    Window window = FindWindow(p0);
+    Window window = FindWindow(hWnd);
     if (window == null)
       return 0;
-    SendMessageW(p0, WM_DESTROY, 0U, 0);
+    SendMessageW(hWnd, WM_DESTROY, 0U, 0);
     lock (Windows)
-      Windows.Remove((int) p0);
+      Windows.Remove((int) hWnd);
     Console.WriteLine("window \"" + window.Title + "\" closes");
     return 1;
   }
 
-  public static void PostQuitMessage(int p0)
+  public static void PostQuitMessage(int nExitCode)
   {
     lock (Windows)
-      PostedMessages.Enqueue(new tagMSG { message = WM_QUIT, wParam = (uint) p0 });
+      PostedMessages.Enqueue(new tagMSG { message = WM_QUIT, wParam = (uint) nExitCode });
   }
 
-  public static unsafe int GetMessageW(tagMSG* p0, HWND__* p1, uint p2, uint p3)
+  public static unsafe int GetMessageW(tagMSG* lpMsg, HWND__* hWnd, uint wMsgFilterMin, uint wMsgFilterMax)
   {
     while (true)
     {
@@ -216,69 +216,69 @@ internal partial class Module1
       {
         if (PostedMessages.Count > 0)
         {
-          *p0 = PostedMessages.Dequeue();
-          return p0->message == WM_QUIT ? 0 : 1;
+          *lpMsg = PostedMessages.Dequeue();
+          return lpMsg->message == WM_QUIT ? 0 : 1;
         }
 
-        *p0 = new tagMSG { hwnd = Windows.Count > 0 ? (HWND__*) Windows.Keys.Min() : null };
+        *lpMsg = new tagMSG { hwnd = Windows.Count > 0 ? (HWND__*) Windows.Keys.Min() : null };
       }
 
       string line = Console.ReadLine();
       if (line == null)
       {
-        p0->message = WM_CLOSE;
+        lpMsg->message = WM_CLOSE;
         return 1;
       }
 
-      if (uint.TryParse(line.Trim(), out p0->wParam))
+      if (uint.TryParse(line.Trim(), out lpMsg->wParam))
       {
-        p0->message = WM_COMMAND;
+        lpMsg->message = WM_COMMAND;
         return 1;
       }
     }
   }
 
-  public static unsafe int TranslateMessage(tagMSG* p0)
+  public static unsafe int TranslateMessage(tagMSG* lpMsg)
   {
     return 0;
   }
 
-  public static unsafe int DispatchMessageW(tagMSG* p0)
+  public static unsafe int DispatchMessageW(tagMSG* lpMsg)
   {
-    return SendMessageW(p0->hwnd, p0->message, p0->wParam, p0->lParam);
+    return SendMessageW(lpMsg->hwnd, lpMsg->message, lpMsg->wParam, lpMsg->lParam);
   }
 
   /// <summary>
-  /// Runs a modal dialog from the template p1 with the procedure p3, and returns the result that
-  /// the procedure gives EndDialog.
+  /// Runs a modal dialog from the template lpTemplateName with the procedure lpDialogFunc, and
+  /// returns the result that the procedure gives EndDialog.
   /// </summary>
-  public static unsafe int DialogBoxParamW(HINSTANCE__* p0, char* p1, HWND__* p2, delegate*<HWND__*, uint, uint, int, int> p3, int p4)
+  public static unsafe int DialogBoxParamW(HINSTANCE__* hInstance, char* lpTemplateName, HWND__* hWndParent, delegate*<HWND__*, uint, uint, int, int> lpDialogFunc, int dwInitParam)
   {
     HWND__* dialog = (HWND__*) Interlocked.Increment(ref LastHandle);
-    Console.WriteLine("dialog " + (int) p1 + " opens");
-    p3(dialog, WM_INITDIALOG, 0U, p4);
+    Console.WriteLine("dialog " + (int) lpTemplateName + " opens");
+    lpDialogFunc(dialog, WM_INITDIALOG, 0U, dwInitParam);
     int result;
     while (!DialogResults.TryGetValue((int) dialog, out result))
     {
       string line = Console.ReadLine();
       if (line == null)
-        p3(dialog, WM_COMMAND, 2U, 0);
+        lpDialogFunc(dialog, WM_COMMAND, 2U, 0);
       else if (uint.TryParse(line.Trim(), out uint id))
-        p3(dialog, WM_COMMAND, id, 0);
+        lpDialogFunc(dialog, WM_COMMAND, id, 0);
     }
 
     DialogResults.Remove((int) dialog);
-    Console.WriteLine("dialog " + (int) p1 + " ends with " + result);
+    Console.WriteLine("dialog " + (int) lpTemplateName + " ends with " + result);
     return result;
   }
 
-  public static unsafe int EndDialog(HWND__* p0, int p1)
+  public static unsafe int EndDialog(HWND__* hDlg, int nResult)
   {
-    DialogResults[(int) p0] = p1;
+    DialogResults[(int) hDlg] = nResult;
     return 1;
   }
 
-  public static unsafe HBRUSH__* CreateSolidBrush(uint p0)
+  public static unsafe HBRUSH__* CreateSolidBrush(uint color)
   {
     int handle = Interlocked.Increment(ref LastHandle);
     lock (GdiObjects)
@@ -286,9 +286,9 @@ internal partial class Module1
     return (HBRUSH__*) handle;
   }
 
-  public static unsafe int DeleteObject(void* p0)
+  public static unsafe int DeleteObject(void* ho)
   {
     lock (GdiObjects)
-      return GdiObjects.Remove((int) p0) ? 1 : 0;
+      return GdiObjects.Remove((int) ho) ? 1 : 0;
   }
 }
